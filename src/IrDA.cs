@@ -6,6 +6,7 @@ namespace wclIrDA
 
     using wclCommon;
     using wclCommon.Api;
+    using Win = wclCommon.Api.Win;
     using wclCommunication;
     using wclIrDA.Api;
     using wclSync;

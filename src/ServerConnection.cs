@@ -384,7 +384,7 @@ namespace wclIrDA
     {
       // Only an inactive server may start listening. IrLPT and service names that are empty or
       // longer than 24 characters are rejected before any socket work begins.
-      if (this.State != wclServerState.ssInactive)
+      if (this.State != wclServerState.ssStopped)
         return 0x30000;
 
       if ((Service == "") || (Service.Length > IrDA_MAX_SERVICE_LEN))
