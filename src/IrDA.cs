@@ -253,6 +253,7 @@ namespace wclIrDA
                                             Device.Name = System.Text.Encoding.Unicode.GetString(DevList.Device[i].irdaDeviceName);
                                         else
                                             Device.Name = System.Text.Encoding.ASCII.GetString(DevList.Device[i].irdaDeviceName);
+                                        Device.Name = Device.Name.TrimEnd('\0');
 
                                         Message = new wclIrDADevicesFoundMessage(Device);
                                         // Posting hands the device to the message receiver so
@@ -474,6 +475,7 @@ namespace wclIrDA
                             Devs[i].Name = System.Text.Encoding.Unicode.GetString(DevList.Device[i].irdaDeviceName);
                         else
                             Devs[i].Name = System.Text.Encoding.ASCII.GetString(DevList.Device[i].irdaDeviceName);
+                        Devs[i].Name = Devs[i].Name.TrimEnd('\0');
                     }
                 }
 

@@ -1,11 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using wclCommon;
 using wclCommunication;
 using wclIrDA;
 using Xunit;
-
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace wclIrDA.Tests
 {
@@ -39,6 +38,142 @@ namespace wclIrDA.Tests
 
 			Client.Disconnect();
 			Server.Close();
+		}
+
+		[Fact]
+		public void ListenCloseAndListenAgain()
+		{
+			wclIrDAServer Server = new wclIrDAServer();
+			Server.MessageProcessing = wclMessageProcessingMethod.mpmPooling;
+			List<string> Log = new List<string>();
+			Server.OnListen += delegate { Log.Add("listen"); };
+			Server.OnClosed += delegate (object Sender, int Reason) { Log.Add("closed " + Reason); };
+
+			Assert.Equal(0, Server.Listen());
+			Assert.Equal(wclServerState.ssListening, Server.State);
+			Assert.Equal(0x30000, Server.Listen());
+			Assert.Equal(wclIrDAErrors.WCL_E_IRDA_CONNECTION_EXISTS, new wclIrDAServer().Listen());
+			Assert.Equal(0, Server.Close());
+			Assert.Equal(wclServerState.ssStopped, Server.State);
+			Assert.Equal(new[] { "listen", "closed 0" }, Log);
+
+			Assert.Equal(0, Server.Listen());
+			Assert.Equal(0, Server.Close());
+
+			Server.Service = new string('S', 25);
+			Assert.Equal(Errors.WCL_E_INVALID_ARGUMENT, Server.Listen());
+			Assert.Equal(wclServerState.ssStopped, Server.State);
+		}
+
+		[Fact]
+		public void ServerAcceptsClientAndResolvesItsDevice()
+		{
+			using (Link L = new Link().Open())
+			{
+				Assert.Equal(new[] { "client connect 0", "client create processor" }, L.Log.FindAll(E => E.StartsWith("client")));
+				Assert.Equal(new[] { "server connect 0", "server create processor" }, L.Log.FindAll(E => E.StartsWith("server")));
+				Assert.Equal(wclClientState.csConnected, L.Client.State);
+				Assert.Equal(1, L.Server.ClientsCount);
+				Assert.Equal(L.Local.Address, L.Server[0].Address);
+				Assert.Equal(L.Local.Name, L.Server[0].Name);
+			}
+		}
+
+		[Fact]
+		public void DataGoesBothWaysInOrder()
+		{
+			using (Link L = new Link().Open())
+			{
+				uint Written;
+				Assert.Equal(0, L.Client.Write(new byte[] { 1, 2 }, out Written));
+				Assert.Equal(2u, Written);
+				Assert.Equal(0, L.Client.Write(new byte[] { 3, 4, 5 }, out Written));
+				Link.Until(delegate { lock (L.Log) return L.ServerData.Count == 5; });
+				Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, L.ServerData);
+
+				Assert.Equal(0, L.Server[0].Write(new byte[] { 9, 8 }, out Written));
+				Link.Until(delegate { lock (L.Log) return L.ClientData.Count == 2; });
+				Assert.Equal(new byte[] { 9, 8 }, L.ClientData);
+			}
+		}
+
+		[Fact]
+		public void ClientDisconnectEndsBothSides()
+		{
+			using (Link L = new Link().Open())
+			{
+				Assert.Equal(0, L.Client.Disconnect());
+				Assert.Equal(wclClientState.csDisconnected, L.Client.State);
+				Assert.True(L.Logged("client disconnect 0"));
+				Link.Until(delegate { return L.Logged("server disconnect " + wclIrDAErrors.WCL_E_IRDA_DISCONNECTED_BY_REMOTE_DEVICE); });
+				Assert.Equal(0, L.Server.ClientsCount);
+				Assert.Equal(0x30008, L.Client.Disconnect());
+			}
+		}
+
+		[Fact]
+		public void ClosingServerDisconnectsItsClients()
+		{
+			using (Link L = new Link().Open())
+			{
+				Assert.Equal(0, L.Server.Close());
+				Assert.True(L.Logged("server disconnect 0"));
+				Assert.Equal(0, L.Server.ClientsCount);
+				Link.Until(delegate { return L.Logged("client disconnect " + wclIrDAErrors.WCL_E_IRDA_DISCONNECTED_BY_REMOTE_DEVICE); });
+				Assert.Equal(wclClientState.csDisconnected, L.Client.State);
+			}
+		}
+
+		[Fact]
+		public void ConnectFailures()
+		{
+			using (Link L = new Link())
+			{
+				L.Client.Address = 0;
+				Assert.Equal(Errors.WCL_E_INVALID_ARGUMENT, L.Client.Connect());
+
+				// Nobody listens on the service.
+				L.Client.Address = L.Local.Address;
+				Assert.Equal(0, L.Client.Connect());
+				Link.Until(delegate { return L.Logged("client connect " + wclIrDAErrors.WCL_E_IRDA_CONNECTION_REJECTED); });
+				Assert.Equal(wclClientState.csDisconnected, L.Client.State);
+
+				// The device is not in range.
+				Assert.Equal(0, L.Server.Listen());
+				L.Client.Address = 0x01020304;
+				Assert.Equal(0, L.Client.Connect());
+				Link.Until(delegate { return L.Logged("client connect " + wclIrDAErrors.WCL_E_IRDA_SERVICE_OR_DEVICE_NOT_FOUND); });
+				Assert.False(L.Logged("client create processor"));
+				Assert.Equal(0, L.Server.ClientsCount);
+			}
+		}
+
+		[Fact]
+		public void BufferSizesWhileConnectedOnly()
+		{
+			Link L = new Link().Open();
+			wclIrDAServerClientConnection Accepted = L.Server[0];
+			uint Size;
+			Assert.Equal(0, Accepted.SetReadBufferSize(1000));
+			Assert.Equal(0, Accepted.SetWriteBufferSize(2000));
+			Assert.Equal(0, Accepted.GetReadBufferSize(out Size));
+			Assert.Equal(1000u, Size);
+			Assert.Equal(0, Accepted.GetWriteBufferSize(out Size));
+			Assert.Equal(2000u, Size);
+			Assert.Equal(0, L.Client.SetReadBufferSize(3000));
+			Assert.Equal(0, L.Client.SetWriteBufferSize(4000));
+			Assert.Equal(0, L.Client.GetReadBufferSize(out Size));
+			Assert.Equal(3000u, Size);
+			Assert.Equal(0, L.Client.GetWriteBufferSize(out Size));
+			Assert.Equal(4000u, Size);
+
+			L.Dispose();
+			Assert.Equal(0x30008, L.Client.SetReadBufferSize(5));
+			Assert.Equal(0x30008, L.Client.SetWriteBufferSize(5));
+			Assert.Equal(0x30008, L.Client.GetReadBufferSize(out Size));
+			Assert.Equal(0u, Size);
+			Assert.Equal(0x30008, Accepted.SetReadBufferSize(5));
+			Assert.Equal(0x30008, Accepted.GetWriteBufferSize(out Size));
 		}
 	}
 }
