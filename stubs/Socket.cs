@@ -259,7 +259,8 @@ namespace wclCommon.Api.Win
 
 			lpWSAData.wVersion = wVersionRequested;
 			lpWSAData.wHighVersion = 0x0202;
-			Interlocked.Increment(ref Socket.FStarted);
+			lock (Air.Lock)
+				Socket.FStarted++;
 			return 0;
 		}
 

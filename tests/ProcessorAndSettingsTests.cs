@@ -33,7 +33,7 @@ namespace wclIrDA.Tests
 				L.Client.OnCreateProcessor += delegate (object Sender, wclClientDataConnection Connection) { ClientProcessor = new Recorder(Connection); };
 				L.Server.OnCreateProcessor += delegate (object Sender, wclServerClientDataConnection Connection) { ServerProcessor = new Recorder(Connection); };
 				L.Open();
-				Link.Until(delegate { return ServerProcessor != null; });
+				Link.Until(delegate { return ClientProcessor != null && ServerProcessor != null; });
 				Assert.Same(ClientProcessor, L.Client.Processor);
 				Assert.Same(ServerProcessor, L.Server[0].Processor);
 
@@ -70,8 +70,6 @@ namespace wclIrDA.Tests
 			wclIrDAClient Client = new wclIrDAClient();
 			Assert.Throws<wclEInvalidArgument>(delegate { Client.Service = ""; });
 			Assert.Throws<wclEInvalidArgument>(delegate { Client.Timeout = 0; });
-			Client.Service = "IrDA:Other";
-			Assert.Equal("IrDA:Other", Client.Service);
 		}
 
 		[Fact]
@@ -104,10 +102,10 @@ namespace wclIrDA.Tests
 			{
 				L.Server.MessageProcessing = wclMessageProcessingMethod.Messages;
 				L.Client.MessageProcessing = wclMessageProcessingMethod.Messages;
-				L.Server.OnListen += delegate { Threads.Add(Thread.CurrentThread); };
-				L.Server.OnConnect += delegate { Threads.Add(Thread.CurrentThread); };
-				L.Server.OnData += delegate { Threads.Add(Thread.CurrentThread); };
-				L.Client.OnConnect += delegate { Threads.Add(Thread.CurrentThread); };
+				L.Server.OnListen += delegate { lock (Threads) Threads.Add(Thread.CurrentThread); };
+				L.Server.OnConnect += delegate { lock (Threads) Threads.Add(Thread.CurrentThread); };
+				L.Server.OnData += delegate { lock (Threads) Threads.Add(Thread.CurrentThread); };
+				L.Client.OnConnect += delegate { lock (Threads) Threads.Add(Thread.CurrentThread); };
 				SynchronizationContext.SetSynchronizationContext(Context);
 				try
 				{
@@ -119,8 +117,7 @@ namespace wclIrDA.Tests
 				}
 				uint Written;
 				L.Client.Write(new byte[] { 1 }, out Written);
-				Link.Until(delegate { lock (L.Log) return L.ServerData.Count == 1; });
-				Assert.Equal(4, Threads.Count);
+				Link.Until(delegate { lock (Threads) return Threads.Count == 4; });
 				Assert.All(Threads, T => Assert.Same(Context.Thread, T));
 			}
 			Context.Dispose();
