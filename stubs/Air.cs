@@ -153,6 +153,14 @@ namespace wclCommon.Api.Win
 		}
 
 		/// <summary>
+		/// The device in range with the address, or null.
+		/// </summary>
+		internal static Device Find(uint Address)
+		{
+			return Air.InRange().Find(delegate (Device D) { return D.Address == Address; });
+		}
+
+		/// <summary>
 		/// Reads an attribute of a device's IAS database. Every device answers Device/DeviceName
 		/// with its name.
 		/// </summary>

@@ -31,9 +31,6 @@ namespace wclCommon.Api.Win
 		public const int FD_CLOSE = 0x20;
 		public const int FD_READ_BIT = 0;
 		public const int FD_WRITE_BIT = 1;
-		public const int FD_ACCEPT_BIT = 3;
-		public const int FD_CONNECT_BIT = 4;
-		public const int FD_CLOSE_BIT = 5;
 		public const int FD_MAX_EVENTS = 10;
 
 		public const int WSA_IO_PENDING = 997;
@@ -393,18 +390,17 @@ namespace wclCommon.Api.Win
 
 				uint Address = (uint)Marshal.ReadInt32(name, 2);
 				string Service = Socket.ReadString(name, 6, 25);
+				Air.Device Device = Air.Find(Address);
 				Sock Listener = null;
-				if (Address == Air.LocalAddress && Air.Present)
+				foreach (Sock L in Socket.FSockets.Values)
 				{
-					foreach (Sock L in Socket.FSockets.Values)
-					{
-						if (L.Listening && L.Service == Service)
-							Listener = L;
-					}
+					// Only this machine's device has listeners.
+					if (Device == Air.Local && L.Listening && L.Service == Service)
+						Listener = L;
 				}
 
 				int Error = 0;
-				if (Air.InRange().Find(delegate (Air.Device D) { return D.Address == Address; }) == null)
+				if (Device == null)
 					Error = WSAEADDRNOTAVAIL;
 				else if (Listener == null)
 					Error = WSAEHOSTDOWN;
@@ -532,7 +528,7 @@ namespace wclCommon.Api.Win
 				// 324 and the value at 328 (an integer; or a length, then the octets at 332; or
 				// a length, the charset at 332 and the text at 336).
 				uint Address = (uint)Marshal.ReadInt32(optval, 0);
-				Air.Device Device = Air.InRange().Find(delegate (Air.Device D) { return D.Address == Address; });
+				Air.Device Device = Air.Find(Address);
 				if (Device == null)
 					return Socket.Fail(WSAEADDRNOTAVAIL);
 

@@ -21,6 +21,39 @@ namespace wclCommon
 	}
 
 	/// <summary>
+	/// Raises calls by a message processing method.
+	/// </summary>
+	internal static class wclSynchronization
+	{
+		/// <summary>
+		/// The synchronization context that calls go to: the current one for Messages, none for
+		/// mpmPooling.
+		/// </summary>
+		internal static SynchronizationContext Context(wclMessageProcessingMethod MessageProcessing)
+		{
+			if (MessageProcessing == wclMessageProcessingMethod.Messages)
+				return SynchronizationContext.Current;
+			return null;
+		}
+
+		/// <summary>
+		/// Makes the call on the context, or directly where there is none.
+		/// </summary>
+		/// <param name="Context">The context.</param>
+		/// <param name="Proc">The call.</param>
+		/// <param name="Wait">True waits until the context has made the call.</param>
+		internal static void Call(SynchronizationContext Context, Action Proc, Boolean Wait)
+		{
+			if (Context == null)
+				Proc();
+			else if (Wait)
+				Context.Send(delegate { Proc(); }, null);
+			else
+				Context.Post(delegate { Proc(); }, null);
+		}
+	}
+
+	/// <summary>
 	/// The category of a message.
 	/// </summary>
 	public enum wclMessageCategory
@@ -129,9 +162,7 @@ namespace wclCommon
 				if (this.FNotification != IntPtr.Zero)
 					return Errors.WCL_E_CONNECTION_ACTIVE;
 
-				this.FContext = null;
-				if (MessageProcessing == wclMessageProcessingMethod.Messages)
-					this.FContext = SynchronizationContext.Current;
+				this.FContext = wclSynchronization.Context(MessageProcessing);
 				this.FNotification = User32.RegisterDeviceNotification(this.DeviceChanged);
 			}
 			return Errors.WCL_E_SUCCESS;
@@ -161,13 +192,7 @@ namespace wclCommon
 		/// <param name="Wait">True waits until a synchronization context has delivered it.</param>
 		public void Post(wclMessage Message, Boolean Wait)
 		{
-			SynchronizationContext Context = this.FContext;
-			if (Context == null)
-				this.DoMessage(Message);
-			else if (Wait)
-				Context.Send(delegate { this.DoMessage(Message); }, null);
-			else
-				Context.Post(delegate { this.DoMessage(Message); }, null);
+			wclSynchronization.Call(this.FContext, delegate { this.DoMessage(Message); }, Wait);
 		}
 
 		/// <summary>

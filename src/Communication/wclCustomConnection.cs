@@ -65,9 +65,7 @@ namespace wclCommunication
 
 		internal void SetMessageProcessing(wclMessageProcessingMethod MessageProcessing)
 		{
-			this.FContext = null;
-			if (MessageProcessing == wclMessageProcessingMethod.Messages)
-				this.FContext = SynchronizationContext.Current;
+			this.FContext = wclSynchronization.Context(MessageProcessing);
 		}
 
 		internal void SetMessageProcessing(wclCustomConnection Connection)
@@ -81,11 +79,7 @@ namespace wclCommunication
 		/// </summary>
 		internal void Synchronize(Action Proc)
 		{
-			SynchronizationContext Context = this.FContext;
-			if (Context == null)
-				Proc();
-			else
-				Context.Post(delegate { Proc(); }, null);
+			wclSynchronization.Call(this.FContext, Proc, false);
 		}
 	}
 }

@@ -122,11 +122,10 @@ namespace wclCommunication
 					this.FState = wclServerState.ssListening;
 					wclEvent Terminate = this.FTerminate;
 					this.FThread = wclThreads.CreateThread(delegate { this.HalListen(Terminate); });
-					if (this.FThread == null)
-						this.FState = wclServerState.ssStopped;
 				}
 				if (this.FThread == null)
 				{
+					this.FState = wclServerState.ssStopped;
 					this.HalClose();
 					return Errors.WCL_E_OUT_OF_MEMORY;
 				}
@@ -146,7 +145,6 @@ namespace wclCommunication
 		/// <returns>Zero if successful, otherwise an error code.</returns>
 		public int Close()
 		{
-			wclServerClientConnection[] Clients;
 			lock (this.FClients)
 			{
 				if (this.FState != wclServerState.ssListening)
@@ -156,6 +154,7 @@ namespace wclCommunication
 			}
 			wclThreads.CloseThread(ref this.FThread);
 
+			wclServerClientConnection[] Clients;
 			lock (this.FClients)
 				Clients = this.FClients.ToArray();
 			foreach (wclServerClientConnection Client in Clients)

@@ -92,6 +92,22 @@ namespace wclSync
 		}
 
 		/// <summary>
+		/// Creates an event with the constructor given.
+		/// </summary>
+		/// <returns>The event, or null when the system can not create one.</returns>
+		protected static T Create<T>(Func<T> Constructor) where T : wclEvent
+		{
+			try
+			{
+				return Constructor();
+			}
+			catch (SystemException)
+			{
+				return null;
+			}
+		}
+
+		/// <summary>
 		/// Signals the event.
 		/// </summary>
 		public void SetEvent()
@@ -116,14 +132,7 @@ namespace wclSync
 		/// <returns>The event, or null when the system can not create one.</returns>
 		public static wclManualResetEvent Create()
 		{
-			try
-			{
-				return new wclManualResetEvent();
-			}
-			catch (SystemException)
-			{
-				return null;
-			}
+			return wclEvent.Create(delegate { return new wclManualResetEvent(); });
 		}
 	}
 
@@ -143,14 +152,7 @@ namespace wclSync
 		/// <returns>The event, or null when the system can not create one.</returns>
 		public static wclAutoResetEvent Create()
 		{
-			try
-			{
-				return new wclAutoResetEvent();
-			}
-			catch (SystemException)
-			{
-				return null;
-			}
+			return wclEvent.Create(delegate { return new wclAutoResetEvent(); });
 		}
 	}
 }
