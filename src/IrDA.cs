@@ -266,7 +266,10 @@ namespace wclIrDA
                             }
 
                             // Cleanup runs in the reverse order of setup; each block frees only
-                            // what its own branch acquired.
+                            // what its own branch acquired. The terminate event is freed here, as
+                            // a stop from an OnDevicesFound handler on this thread returns before
+                            // the loop's last wait on it.
+                            Objs[0].Dispose();
                             Marshal.FreeHGlobal(pDevList);
                         }
 
@@ -583,11 +586,11 @@ namespace wclIrDA
                 wclThreads.CloseThread(ref this.FThread);
 
                 // Disposing FInitEvent is what makes Discovering false, so it is done only after
-                // the thread has stopped.
+                // the thread has stopped, or, from its own OnDevicesFound handler, been told to.
                 this.FInitEvent.Dispose();
                 this.FInitEvent = null;
 
-                this.FTerminateEvent.Dispose();
+                // The discovery thread frees the terminate event once it has seen it.
                 this.FTerminateEvent = null;
 
                 // The receiver stays open while a subscription still needs it.

@@ -73,7 +73,6 @@ namespace wclCommon.Api.Win
 		private const int IRLMP_OPT_ENUMDEVICES = 0x10;
 		private const int IRLMP_OPT_IAS_SET = 0x11;
 		private const int IRLMP_OPT_IAS_QUERY = 0x12;
-		private const int IRLMP_OPT_EXCLUSIVE_MODE = 0x14;
 		private const int IRLMP_OPT_IRLPT_MODE = 0x15;
 		private const int IRLMP_OPT_9WIRE_MODE = 0x16;
 		private const uint IOCTL_LAZY_DISCOVERY = 0x4004747F;
@@ -108,7 +107,6 @@ namespace wclCommon.Api.Win
 			public bool Connected;
 			public Sock Peer;
 			public uint PeerAddress;
-			public string PeerService = "";
 			public bool PeerClosed;
 			public readonly List<byte> Data = new List<byte>();
 			public int ReadBuffer = 8192;
@@ -254,8 +252,6 @@ namespace wclCommon.Api.Win
 			if ((wVersionRequested & 0xFF) == 0)
 				return WSAVERNOTSUPPORTED;
 
-			lpWSAData.wVersion = wVersionRequested;
-			lpWSAData.wHighVersion = 0x0202;
 			lock (Air.Lock)
 				Socket.FStarted++;
 			return 0;
@@ -413,7 +409,6 @@ namespace wclCommon.Api.Win
 					S.Connected = true;
 					S.Peer = Accepted;
 					S.PeerAddress = Address;
-					S.PeerService = Service;
 					Listener.Backlog.Enqueue(Accepted);
 					Socket.Record(Listener, FD_ACCEPT, 0);
 				}
@@ -488,7 +483,6 @@ namespace wclCommon.Api.Win
 
 				Marshal.WriteInt16(name, 0, IRDA_FAMILY);
 				Marshal.WriteInt32(name, 2, (int)S.PeerAddress);
-				Socket.WriteBytes(name, 6, Encoding.ASCII.GetBytes(S.PeerService), 25);
 				namelen = SOCKADDR_SIZE;
 			}
 			return 0;
@@ -573,7 +567,7 @@ namespace wclCommon.Api.Win
 				}
 
 				if ((level == SOL_SOCKET && optname == SO_REUSEADDR) || (level == IRLMP_LEVEL &&
-					(optname == IRLMP_OPT_EXCLUSIVE_MODE || optname == IRLMP_OPT_IRLPT_MODE || optname == IRLMP_OPT_9WIRE_MODE)))
+					(optname == IRLMP_OPT_IRLPT_MODE || optname == IRLMP_OPT_9WIRE_MODE)))
 					return 0;
 
 				if (level != IRLMP_LEVEL || optname != IRLMP_OPT_IAS_SET)

@@ -45,9 +45,6 @@ namespace wclCommon.Api.Win
 	/// </summary>
 	public static class Setup
 	{
-		private const int ERROR_INVALID_HANDLE = 6;
-		private const int ERROR_NO_MORE_ITEMS = 259;
-
 		[StructLayout(LayoutKind.Sequential)]
 		public struct SP_DEVINFO_DATA
 		{
@@ -65,7 +62,7 @@ namespace wclCommon.Api.Win
 			lock (Air.Lock)
 			{
 				Guid[] Devices = new Guid[0];
-				if (ClassGuid == Air.AdapterClass && (Air.Present || (Flags & Const.DIGCF_PRESENT) == 0))
+				if (ClassGuid == Air.AdapterClass && Air.Present)
 					Devices = new Guid[] { Air.AdapterClass };
 
 				IntPtr Handle = new IntPtr(++Setup.FNextSet);
@@ -80,25 +77,13 @@ namespace wclCommon.Api.Win
 			lock (Air.Lock)
 				Setup.FSets.TryGetValue(DeviceInfoSet, out Devices);
 
-			if (Devices == null || MemberIndex >= Devices.Length)
-			{
-				Marshal.SetLastPInvokeError(Devices == null ? ERROR_INVALID_HANDLE : ERROR_NO_MORE_ITEMS);
-				return false;
-			}
-			DeviceInfoData.ClassGuid = Devices[MemberIndex];
-			DeviceInfoData.DevInst = MemberIndex + 1;
-			return true;
+			return Devices != null && MemberIndex < Devices.Length;
 		}
 
 		public static bool SetupDiDestroyDeviceInfoList(IntPtr DeviceInfoSet)
 		{
 			lock (Air.Lock)
-			{
-				if (Setup.FSets.Remove(DeviceInfoSet))
-					return true;
-			}
-			Marshal.SetLastPInvokeError(ERROR_INVALID_HANDLE);
-			return false;
+				return Setup.FSets.Remove(DeviceInfoSet);
 		}
 	}
 

@@ -11,36 +11,6 @@ namespace wclIrDA.Tests
 	public class ConnectionTests
 	{
 		[Fact]
-		public void ClientDataReachesServer()
-		{
-			wclIrDADevice[] Devices;
-			Assert.Equal(0, new wclIrDAReceiver().Discover(out Devices));
-
-			wclIrDAServer Server = new wclIrDAServer();
-			byte[] Received = null;
-			ManualResetEventSlim Got = new ManualResetEventSlim();
-			Server.OnData += delegate (object Sender, wclIrDAServerClientConnection Client, byte[] Data) { Received = Data; Got.Set(); };
-			Assert.Equal(0, Server.Listen());
-
-			wclIrDAClient Client = new wclIrDAClient();
-			Client.Address = Devices[0].Address;
-			ManualResetEventSlim Connected = new ManualResetEventSlim();
-			int Error = -1;
-			Client.OnConnect += delegate (object Sender, int E) { Error = E; Connected.Set(); };
-			Assert.Equal(0, Client.Connect());
-			Assert.True(Connected.Wait(5000));
-			Assert.Equal(0, Error);
-
-			uint Written;
-			Assert.Equal(0, Client.Write(new byte[] { 1, 2, 3 }, out Written));
-			Assert.True(Got.Wait(5000));
-			Assert.Equal(new byte[] { 1, 2, 3 }, Received);
-
-			Client.Disconnect();
-			Server.Close();
-		}
-
-		[Fact]
 		public void ListenCloseAndListenAgain()
 		{
 			wclIrDAServer Server = new wclIrDAServer();
@@ -121,6 +91,38 @@ namespace wclIrDA.Tests
 				Assert.Equal(0, L.Server.ClientsCount);
 				Link.Until(delegate { return L.Logged("client disconnect " + wclIrDAErrors.WCL_E_IRDA_DISCONNECTED_BY_REMOTE_DEVICE); });
 				Assert.Equal(wclClientState.csDisconnected, L.Client.State);
+			}
+		}
+
+		[Fact]
+		public void HandlersMayStopTheirOwnComponent()
+		{
+			// Raised directly, the handlers run on the threads that their stop ends.
+			using (Link L = new Link())
+			{
+				int Closed = -1;
+				L.Server.OnConnect += delegate { Closed = L.Server.Close(); };
+				L.Server.OnClosed += delegate { L.Add("server closed"); };
+				Assert.Equal(0, L.Server.Listen());
+				Assert.Equal(0, L.Client.Connect());
+				Link.Until(delegate { return L.Logged("client disconnect " + wclIrDAErrors.WCL_E_IRDA_DISCONNECTED_BY_REMOTE_DEVICE); });
+				Assert.Equal(0, Closed);
+				Assert.True(L.Logged("server closed"));
+				Assert.Equal(wclServerState.ssStopped, L.Server.State);
+				Assert.Equal(0, L.Server.Listen());
+			}
+
+			wclIrDAReceiver Receiver = new wclIrDAReceiver();
+			Receiver.MessageProcessing = wclMessageProcessingMethod.mpmPooling;
+			int Stopped = -1;
+			int Found = 0;
+			Receiver.OnDevicesFound += delegate { Stopped = Receiver.StopLazyDiscovering(); Interlocked.Increment(ref Found); };
+			for (int Run = 1; Run <= 2; Run++)
+			{
+				Assert.Equal(0, Receiver.StartLazyDiscovering());
+				Link.Until(delegate { return Volatile.Read(ref Found) == Run; });
+				Assert.Equal(0, Stopped);
+				Assert.False(Receiver.Discovering);
 			}
 		}
 

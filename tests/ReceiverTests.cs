@@ -129,6 +129,26 @@ namespace wclIrDA.Tests
 		}
 
 		[Fact]
+		public void StringRecordKeepsItsCharSet()
+		{
+			wclIrDAServer Server = new wclIrDAServer();
+			Assert.Equal(0, Server.Listen());
+			try
+			{
+				Assert.Equal(0, Server.AddIasRecord("Class", "Str", wclIrDACharSet.csUnicode, Encoding.Unicode.GetBytes("Grüße")));
+				wclIrDAAttribute Attribute;
+				Assert.Equal(0, new wclIrDAReceiver().QueryAttribute(Air.LocalAddress, "Class", "Str", out Attribute));
+				Assert.Equal(wclIrDAAttributeType.atString, Attribute.ValueType);
+				Assert.Equal(wclIrDACharSet.csUnicode, Attribute.CharSet);
+				Assert.Equal("Grüße", Attribute.StringValue);
+			}
+			finally
+			{
+				Server.Close();
+			}
+		}
+
+		[Fact]
 		public void AddIasRecordRejectsInvalidArguments()
 		{
 			wclIrDAServer Server = new wclIrDAServer();

@@ -102,6 +102,9 @@ namespace wclCommunication
 		/// <returns>Zero if successful, otherwise an error code.</returns>
 		public int Listen(wclMessageProcessingMethod MessageProcessing)
 		{
+			// A server closed from its own thread's event handler: its thread closes it last.
+			if (this.FState == wclServerState.ssStopped)
+				wclThreads.CloseThread(ref this.FThread);
 			lock (this.FClients)
 			{
 				if (this.FState != wclServerState.ssStopped)
@@ -121,7 +124,12 @@ namespace wclCommunication
 				{
 					this.FState = wclServerState.ssListening;
 					wclEvent Terminate = this.FTerminate;
-					this.FThread = wclThreads.CreateThread(delegate { this.HalListen(Terminate); });
+					this.FThread = wclThreads.CreateThread(delegate
+					{
+						this.HalListen(Terminate);
+						if (this.FState == wclServerState.ssStopped)
+							this.HalClose();
+					});
 				}
 				if (this.FThread == null)
 				{
@@ -152,7 +160,11 @@ namespace wclCommunication
 
 				this.FTerminate.SetEvent();
 			}
-			wclThreads.CloseThread(ref this.FThread);
+			// Closed from an event handler on the listen thread, HalListen still runs: the thread
+			// calls HalClose once HalListen has returned, and Listen waits for that.
+			Boolean OwnThread = this.FThread == Thread.CurrentThread;
+			if (!OwnThread)
+				wclThreads.CloseThread(ref this.FThread);
 
 			wclServerClientConnection[] Clients;
 			lock (this.FClients)
@@ -160,7 +172,8 @@ namespace wclCommunication
 			foreach (wclServerClientConnection Client in Clients)
 				Client.Disconnect();
 
-			this.HalClose();
+			if (!OwnThread)
+				this.HalClose();
 			this.FState = wclServerState.ssStopped;
 
 			this.Synchronize(delegate
