@@ -100,6 +100,7 @@ namespace wclIrDA.Tests
 				Assert.Equal(0, Server.AddIasRecord("Class", "Int", -42));
 				Assert.Equal(0, Server.AddIasRecord("Class", "Seq", new byte[] { 1, 2, 3 }));
 				Assert.Equal(0, Server.AddIasRecord("Class", "Str", wclIrDACharSet.csAscii, Encoding.ASCII.GetBytes("hello")));
+				Assert.Equal(0, Server.AddIasRecord("Class", "Uni", wclIrDACharSet.csUnicode, Encoding.Unicode.GetBytes("Grüße")));
 
 				wclIrDAReceiver Receiver = new wclIrDAReceiver();
 				wclIrDAAttribute Attribute;
@@ -113,6 +114,10 @@ namespace wclIrDA.Tests
 				Assert.Equal(wclIrDAAttributeType.atString, Attribute.ValueType);
 				Assert.Equal("hello", Attribute.StringValue);
 				Assert.Equal(wclIrDACharSet.csAscii, Attribute.CharSet);
+				Assert.Equal(0, Receiver.QueryAttribute(Air.LocalAddress, "Class", "Uni", out Attribute));
+				Assert.Equal(wclIrDAAttributeType.atString, Attribute.ValueType);
+				Assert.Equal(wclIrDACharSet.csUnicode, Attribute.CharSet);
+				Assert.Equal("Grüße", Attribute.StringValue);
 
 				wclIrDADevice[] Devices;
 				Receiver.Discover(out Devices);
@@ -121,26 +126,6 @@ namespace wclIrDA.Tests
 
 				Assert.Equal(wclIrDAErrors.WCL_E_IRDA_ATTRIBUTE_CLASS_NOT_FOUND, Receiver.QueryAttribute(Air.LocalAddress, "NoClass", "Int", out Attribute));
 				Assert.Equal(wclIrDAErrors.WCL_E_IRDA_ATTRIBUTE_NOT_FOUND, Receiver.QueryAttribute(Air.LocalAddress, "Class", "NoAttrib", out Attribute));
-			}
-			finally
-			{
-				Server.Close();
-			}
-		}
-
-		[Fact]
-		public void StringRecordKeepsItsCharSet()
-		{
-			wclIrDAServer Server = new wclIrDAServer();
-			Assert.Equal(0, Server.Listen());
-			try
-			{
-				Assert.Equal(0, Server.AddIasRecord("Class", "Str", wclIrDACharSet.csUnicode, Encoding.Unicode.GetBytes("Grüße")));
-				wclIrDAAttribute Attribute;
-				Assert.Equal(0, new wclIrDAReceiver().QueryAttribute(Air.LocalAddress, "Class", "Str", out Attribute));
-				Assert.Equal(wclIrDAAttributeType.atString, Attribute.ValueType);
-				Assert.Equal(wclIrDACharSet.csUnicode, Attribute.CharSet);
-				Assert.Equal("Grüße", Attribute.StringValue);
 			}
 			finally
 			{
