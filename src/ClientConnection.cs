@@ -72,9 +72,13 @@ namespace wclIrDA
       {
         Len = wclWaitableSyncObject.WaitAny(Handles);
         // Leaving through the stop event does not call NotifyClosed. Only the paths where the
-        // connection closes itself report a reason.
+        // connection closes itself report a reason. A waiting writer is released either way.
         if (Len == 0)
+        {
+          this.FWriteResult = 0x30006;
+          this.FWriteComplete.SetEvent();
           break; // Disconnect
+        }
         else if (Len == 1)
         {
           if (WSAEnumNetworkEvents(this.FSocket, this.FEvent.Handle, ref Events) == 0)
@@ -95,6 +99,8 @@ namespace wclIrDA
                 {
                   Res = 0x30006;
                   Closed = true; // should be closed because of error
+                  this.FWriteResult = 0x40022;
+                  this.FWriteComplete.SetEvent();
                 }
                 else if (Ret > 0)
                 {
@@ -429,7 +435,8 @@ namespace wclIrDA
 
     /// <summary>
     /// Retries send after each would-block, once FD_WRITE reports success. It returns an error when
-    /// FD_WRITE carries one or the peer closed (0x40022). Written may be smaller than Data.Length.
+    /// FD_WRITE carries one, the peer closed (0x40022) or the connection was disconnected (0x30006).
+    /// Written may be smaller than Data.Length.
     /// </summary>
     protected override int HalWrite(byte[] Data, out uint Written)
     {

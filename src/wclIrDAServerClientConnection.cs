@@ -213,8 +213,14 @@ namespace wclIrDA
 			while (!terminated)
 			{
 				uint WaitRes = wclWaitableSyncObject.WaitAny(Handles);
-				// Termination leaves the loop without calling NotifyClosed.
-				if (WaitRes == 0) break;
+				// Termination leaves the loop without calling NotifyClosed; a waiting writer is
+				// released.
+				if (WaitRes == 0)
+				{
+					FWriteResult = wclCommon.Errors.WCL_E_CONNECTION_CLOSED;
+					FWriteComplete.SetEvent();
+					break;
+				}
 				if (WaitRes == 1)
 				{
 					Socket.WSANETWORKEVENTS Events = new Socket.WSANETWORKEVENTS();
@@ -238,11 +244,13 @@ namespace wclIrDA
 							{
 								r = Socket.recv(FSocket, bReadBuff, (int)nReadBuffSize, 0);
 								// A zero-byte recv means the peer closed gracefully; the loop ends
-								// with this close code.
+								// with this close code and a waiting writer is released.
 								if (r == 0)
 								{
 									Result = 0x00030006;
 									terminated = true;
+									FWriteResult = wclIrDAErrors.WCL_E_IRDA_DISCONNECTED_BY_REMOTE_DEVICE;
+									FWriteComplete.SetEvent();
 								}
 								else if (r > 0)
 								{
