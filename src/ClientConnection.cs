@@ -75,7 +75,7 @@ namespace wclIrDA
         // connection closes itself report a reason. A waiting writer is released either way.
         if (Len == 0)
         {
-          this.FWriteResult = 0x30006;
+          this.FWriteResult = Errors.WCL_E_CONNECTION_CLOSED;
           this.FWriteComplete.SetEvent();
           break; // Disconnect
         }
@@ -97,9 +97,9 @@ namespace wclIrDA
                 int Ret = recv(this.FSocket, Buffer, (int)BufferLen, 0);
                 if (Ret == 0) // connection closed
                 {
-                  Res = 0x30006;
+                  Res = Errors.WCL_E_CONNECTION_CLOSED;
                   Closed = true; // should be closed because of error
-                  this.FWriteResult = 0x40022;
+                  this.FWriteResult = wclIrDAErrors.WCL_E_IRDA_DISCONNECTED_BY_REMOTE_DEVICE;
                   this.FWriteComplete.SetEvent();
                 }
                 else if (Ret > 0)
@@ -124,7 +124,7 @@ namespace wclIrDA
             }
 
             // The close check is skipped when a read already closed the loop, so the earlier
-            // reason code 0x30006 is kept.
+            // reason code WCL_E_CONNECTION_CLOSED is kept.
             if (!Closed)
             {
               Closed = ((Events.lNetworkEvents & FD_CLOSE) != 0);
@@ -132,9 +132,9 @@ namespace wclIrDA
               {
                 // The write result is set and the event signalled before reporting the close, so a
                 // writer that is waiting wakes with an error instead of hanging.
-                this.FWriteResult = 0x40022;
+                this.FWriteResult = wclIrDAErrors.WCL_E_IRDA_DISCONNECTED_BY_REMOTE_DEVICE;
                 this.FWriteComplete.SetEvent();
-                Res = 0x40022;
+                Res = wclIrDAErrors.WCL_E_IRDA_DISCONNECTED_BY_REMOTE_DEVICE;
               }
             }
 
@@ -180,14 +180,14 @@ namespace wclIrDA
         this.FSocket = socket(AF_IRDA, SOCK_STREAM, 0);
         if (this.FSocket == INVALID_SOCKET)
         {
-          Res = 0x40023;
+          Res = wclIrDAErrors.WCL_E_IRDA_UNABLE_CREATE_SOCKET;
           break;
         }
 
         Par = wclHelpers.AllocHGlobal(4);
         if (Par == IntPtr.Zero)
         {
-          Res = 0x10001;
+          Res = Errors.WCL_E_OUT_OF_MEMORY;
           break;
         }
 
@@ -207,14 +207,14 @@ namespace wclIrDA
         }
         if (Ret == SOCKET_ERROR)
         {
-          Res = 0x40024;
+          Res = wclIrDAErrors.WCL_E_IRDA_UNABLE_SET_MODE;
           break;
         }
 
         this.FEvent = wclManualResetEvent.Create();
         if (this.FEvent == null)
         {
-          Res = 0x40025;
+          Res = wclIrDAErrors.WCL_E_IRDA_UNABLE_CREATE_EVENT;
           break;
         }
 
@@ -223,7 +223,7 @@ namespace wclIrDA
         Ret = WSAEventSelect(this.FSocket, this.FEvent.Handle, FD_READ | FD_WRITE | FD_CONNECT | FD_CLOSE);
         if (Ret == SOCKET_ERROR)
         {
-          Res = 0x40026;
+          Res = wclIrDAErrors.WCL_E_IRDA_UNABLE_SET_EVENT;
           break;
         }
         // This flag records that event-select must be undone during cleanup.
@@ -232,7 +232,7 @@ namespace wclIrDA
         this.FWriteComplete = wclAutoResetEvent.Create();
         if (this.FWriteComplete == null)
         {
-          Res = 0x4002D;
+          Res = wclIrDAErrors.WCL_E_IRDA_UNABLE_TO_CREATE_WRITE_EVENT;
           break;
         }
 
@@ -247,7 +247,7 @@ namespace wclIrDA
         Addr = wclHelpers.AllocHGlobal(ParSize);
         if (Addr == IntPtr.Zero)
         {
-          Res = 0x10001;
+          Res = Errors.WCL_E_OUT_OF_MEMORY;
           break;
         }
 
@@ -273,7 +273,7 @@ namespace wclIrDA
           {
             // Slot 0 being signalled means a stop was requested during the connect.
             case 0:
-              Res = 0x30006;
+              Res = Errors.WCL_E_CONNECTION_CLOSED;
               break;
             case 1:
               // The connect succeeds only if the FD_CONNECT error slot is 0.
@@ -284,10 +284,10 @@ namespace wclIrDA
                 Res = IrDA.IrDADecodeWSAError(Events.iErrorCode[FD_CONNECT_BIT]);
               break;
             case WAIT_TIMEOUT:
-              Res = 0x40010;
+              Res = wclIrDAErrors.WCL_E_IRDA_TIMEOUT;
               break;
             default:
-              Res = 0x4001A;
+              Res = wclIrDAErrors.WCL_E_IRDA_UNEXPECTED;
               break;
           }
         }
@@ -365,13 +365,13 @@ namespace wclIrDA
 
       IntPtr Par = wclHelpers.AllocHGlobal(4);
       if (Par == IntPtr.Zero)
-        return 0x10001;
+        return Errors.WCL_E_OUT_OF_MEMORY;
 
       int Res = 0;
 
       int Len = 4;
       if (getsockopt(this.FSocket, SOL_SOCKET, SO_RCVBUF, Par, ref Len) == SOCKET_ERROR)
-        Res = 0x40027;        
+        Res = wclIrDAErrors.WCL_E_IRDA_UNABLE_GET_READ_BUFFER;        
       else
         Size = (uint)Marshal.ReadInt32(Par);
 
@@ -385,13 +385,13 @@ namespace wclIrDA
 
       IntPtr Par = wclHelpers.AllocHGlobal(4);
       if (Par == IntPtr.Zero)
-        return 0x10001;
+        return Errors.WCL_E_OUT_OF_MEMORY;
 
       int Res = 0;
 
       int Len = 4;
       if (getsockopt(this.FSocket, SOL_SOCKET, SO_SNDBUF, Par, ref Len) == SOCKET_ERROR)
-        Res = 0x40028;
+        Res = wclIrDAErrors.WCL_E_IRDA_UNABLE_GET_WRITE_BUFFER;
       else
         Size = (uint)Marshal.ReadInt32(Par);
 
@@ -403,7 +403,7 @@ namespace wclIrDA
     {
       IntPtr Par = wclHelpers.AllocHGlobal(4);
       if (Par == IntPtr.Zero)
-        return 0x10001;
+        return Errors.WCL_E_OUT_OF_MEMORY;
 
       int Res = 0;
 
@@ -411,7 +411,7 @@ namespace wclIrDA
       // negative.
       Marshal.WriteInt32(Par, (Int32)Size);
       if (setsockopt(this.FSocket, SOL_SOCKET, SO_RCVBUF, Par, 4) == SOCKET_ERROR)
-        Res = 0x40029;
+        Res = wclIrDAErrors.WCL_E_IRDA_UNABLE_SET_READ_BUFFER;
 
       Marshal.FreeHGlobal(Par);
       return Res;    
@@ -421,13 +421,13 @@ namespace wclIrDA
     {
       IntPtr Par = wclHelpers.AllocHGlobal(4);
       if (Par == IntPtr.Zero)
-        return 0x10001;
+        return Errors.WCL_E_OUT_OF_MEMORY;
 
       int Res = 0;
 
       Marshal.WriteInt32(Par, (Int32)Size);
       if (setsockopt(this.FSocket, SOL_SOCKET, SO_SNDBUF, Par, 4) == SOCKET_ERROR)
-        Res = 0x4002A;
+        Res = wclIrDAErrors.WCL_E_IRDA_UNABLE_SET_WRITE_BUFFER;
 
       Marshal.FreeHGlobal(Par);
       return Res; 
@@ -435,14 +435,14 @@ namespace wclIrDA
 
     /// <summary>
     /// Retries send after each would-block, once FD_WRITE reports success. It returns an error when
-    /// FD_WRITE carries one, the peer closed (0x40022) or the connection was disconnected (0x30006).
-    /// Written may be smaller than Data.Length.
+    /// FD_WRITE carries one, the peer closed (WCL_E_IRDA_DISCONNECTED_BY_REMOTE_DEVICE) or the
+    /// connection was disconnected (WCL_E_CONNECTION_CLOSED). Written may be smaller than Data.Length.
     /// </summary>
     protected override int HalWrite(byte[] Data, out uint Written)
     {
       Written = 0;
       if ((Data == null) || (Data.Length == 0))
-        return 0x10000;
+        return Errors.WCL_E_INVALID_ARGUMENT;
 
       bool Loop;
       int Ret; 
@@ -486,12 +486,12 @@ namespace wclIrDA
       wclIrDAConnectionMode Mode, string Service, uint Timeout)
     {
       if (this.State != wclClientState.csDisconnected)
-        return 0x30000;
+        return Errors.WCL_E_CONNECTION_ACTIVE;
 
       // The service must be 1 to 24 characters long and the address must be nonzero. Null Service
       // would throw here.
       if ((Address == 0) || (Service == "") || (Service.Length > IrDA_MAX_SERVICE_LEN))
-        return 0x10000;          
+        return Errors.WCL_E_INVALID_ARGUMENT;          
 
       this.FAddress = Address;
       this.FMode = Mode;

@@ -160,7 +160,7 @@ namespace wclIrDA
             {
                 // Failure to create the wait event is reported with the same code
                 // StartLazyDiscovering uses for failed event creation.
-                this.FError = 262171;
+                this.FError = wclIrDAErrors.WCL_E_IRDA_UNABLE_CREATE_DISCOVERING_SYNC;
 
                 this.FInitEvent.SetEvent();
             }
@@ -171,7 +171,7 @@ namespace wclIrDA
                 pOverlapped = wclHelpers.AllocHGlobal(Marshal.SizeOf(typeof(Win.Io.OVERLAPPED)));
                 if (pOverlapped == IntPtr.Zero)
                 {
-                    this.FError = 65537;
+                    this.FError = Errors.WCL_E_OUT_OF_MEMORY;
 
                     this.FInitEvent.SetEvent();
                 }
@@ -194,7 +194,7 @@ namespace wclIrDA
                         pDevList = wclHelpers.AllocHGlobal((Int32)cbDevList);
                         if (pDevList == IntPtr.Zero)
                         {
-                            this.FError = 65537;
+                            this.FError = Errors.WCL_E_OUT_OF_MEMORY;
 
                             this.FInitEvent.SetEvent();
                         }
@@ -438,7 +438,7 @@ namespace wclIrDA
 
                 Win.Socket.WSACleanup();
 
-                return 65537;
+                return Errors.WCL_E_OUT_OF_MEMORY;
             }
 
             Marshal.StructureToPtr(DevList, pDevList, false);
@@ -505,7 +505,7 @@ namespace wclIrDA
             // Rejects a second start; Discovering is true while FInitEvent exists, so the check
             // must happen before FInitEvent is created below.
             if (this.Discovering)
-                return 262173;
+                return wclIrDAErrors.WCL_E_IRDA_DISCOVERING_ACTIVE;
 
             res = 0;
 
@@ -519,18 +519,18 @@ namespace wclIrDA
                 {
                     this.FInitEvent = wclManualResetEvent.Create();
                     if (this.FInitEvent == null)
-                        res = 262171;
+                        res = wclIrDAErrors.WCL_E_IRDA_UNABLE_CREATE_DISCOVERING_SYNC;
                     else
                     {
                         this.FTerminateEvent = wclManualResetEvent.Create();
                         if (this.FTerminateEvent == null)
-                            res = 262171;
+                            res = wclIrDAErrors.WCL_E_IRDA_UNABLE_CREATE_DISCOVERING_SYNC;
                         else
                         {
                             this.FError = 0;
                             this.FThread = wclThreads.CreateThread(this.LazyDiscoveringThreadProc);
                             if (this.FThread == null)
-                                res = 262174;
+                                res = wclIrDAErrors.WCL_E_IRDA_UNABLE_CREATE_DISCOVERING_THREAD;
                             else
                             {
                                 // Blocks until the worker finishes setup, so FError below holds
@@ -575,7 +575,7 @@ namespace wclIrDA
         public int StopLazyDiscovering()
         {
             if (!this.Discovering)
-                return 262175;
+                return wclIrDAErrors.WCL_E_IRDA_DISCOVERING_NOT_ACTIVE;
 
             lock (this.FCS)
             {
@@ -653,7 +653,7 @@ namespace wclIrDA
 
                     Win.Socket.WSACleanup();
 
-                    return 65537;
+                    return Errors.WCL_E_OUT_OF_MEMORY;
                 }
 
                 Marshal.StructureToPtr(IasQuery, pIasQuery, false);
@@ -679,9 +679,9 @@ namespace wclIrDA
                 // Type 16 and type 0 map to separate error codes; any other type counts as
                 // success, and an unknown type keeps the defaults.
                 if (IasQuery.irdaAttribType == 16)
-                    subres = 262172;
+                    subres = wclIrDAErrors.WCL_E_IRDA_ATTRIBUTE_CLASS_NOT_FOUND;
                 else if (IasQuery.irdaAttribType == 0)
-                    subres = 262161;
+                    subres = wclIrDAErrors.WCL_E_IRDA_ATTRIBUTE_NOT_FOUND;
                 else
                     subres = 0;
 
@@ -742,7 +742,7 @@ namespace wclIrDA
             Int32 res;
 
             if (this.FSubscribed)
-                return 262176;
+                return wclIrDAErrors.WCL_E_IRDA_ALREADY_SUBSCRIBED;
 
             res = 0;
 
@@ -773,7 +773,7 @@ namespace wclIrDA
             Int32 res;
 
             if (!this.FSubscribed)
-                return 262177;
+                return wclIrDAErrors.WCL_E_IRDA_NOT_SUBSCRIBED;
 
             res = 0;
 

@@ -45,11 +45,11 @@ namespace wclIrDA
       // Names must be shorter than their IAS limits: class names below 64 and attribute names
       // below 256 characters. Records are accepted only while listening.
       if ((ClassName == "") || (ClassName.Length >= IAS_MAX_CLASSNAME))
-        return 0x10000;
+        return Errors.WCL_E_INVALID_ARGUMENT;
       if ((AttribName == "") || (AttribName.Length >= IAS_MAX_ATTRIBNAME))
-        return 0x10000;
+        return Errors.WCL_E_INVALID_ARGUMENT;
       if (this.State != wclServerState.ssListening)
-        return 0x30008;
+        return Errors.WCL_E_CONNECTION_NOT_ACTIVE;
 
       return 0;  
     }
@@ -124,7 +124,7 @@ namespace wclIrDA
     protected override int HalPrepare()
     {
       if (this.FMode == wclIrDAConnectionMode.cmIrLpt)
-        return 0x4002C;
+        return wclIrDAErrors.WCL_E_IRDA_WRONG_CONNECTION_MODE;
 
       WSADATA d = new WSADATA();
 
@@ -143,7 +143,7 @@ namespace wclIrDA
         this.FSocket = socket(AF_IRDA, SOCK_STREAM, 0);
         if (this.FSocket ==  INVALID_SOCKET)
         {
-          Res = 0x40023;
+          Res = wclIrDAErrors.WCL_E_IRDA_UNABLE_CREATE_SOCKET;
           break;
         }
 
@@ -178,14 +178,14 @@ namespace wclIrDA
 
         if (Ret == SOCKET_ERROR)
         {
-          Res = 0x40024;
+          Res = wclIrDAErrors.WCL_E_IRDA_UNABLE_SET_MODE;
           break;
         }
 
         this.FEvent = wclManualResetEvent.Create();
         if (this.FEvent == null)
         {
-          Res = 0x40025;
+          Res = wclIrDAErrors.WCL_E_IRDA_UNABLE_CREATE_EVENT;
           break;
         }
 
@@ -200,7 +200,7 @@ namespace wclIrDA
         Par = wclHelpers.AllocHGlobal(ParSize);
         if (Par == IntPtr.Zero)
         {
-          Res = 0x10001;
+          Res = Errors.WCL_E_OUT_OF_MEMORY;
           break;
         }
 
@@ -217,7 +217,7 @@ namespace wclIrDA
           // Configure socket in Event mode
           Ret = WSAEventSelect(this.FSocket, this.FEvent.Handle, FD_ACCEPT);
           if (Ret == SOCKET_ERROR)
-            Res = 0x40026;
+            Res = wclIrDAErrors.WCL_E_IRDA_UNABLE_SET_EVENT;
           else
           {
             // Listen socket
@@ -284,7 +284,7 @@ namespace wclIrDA
         int Len = Marshal.SizeOf(typeof(IAS_SET_INT));
         IntPtr Buffer = wclHelpers.AllocHGlobal(Len);
         if (Buffer == IntPtr.Zero)
-          R = 0x10001;
+          R = Errors.WCL_E_OUT_OF_MEMORY;
         else
         {
           Marshal.StructureToPtr(r, Buffer, false);
@@ -306,7 +306,7 @@ namespace wclIrDA
         // An empty array is allowed, but null and arrays longer than 1023 bytes are rejected. The
         // buffer is 1024 bytes long; the length field holds the real count.
         if ((Value == null) || (Value.Length > IAS_MAX_OCTET_SEQ))
-          R = 0x10000;
+          R = Errors.WCL_E_INVALID_ARGUMENT;
         else
         {
           IAS_SET_SEQUENCE r = new IAS_SET_SEQUENCE();
@@ -323,7 +323,7 @@ namespace wclIrDA
           int Len = Marshal.SizeOf(typeof(IAS_SET_SEQUENCE));
           IntPtr Buffer = wclHelpers.AllocHGlobal(Len);
           if (Buffer == IntPtr.Zero)
-            R = 0x10001;
+            R = Errors.WCL_E_OUT_OF_MEMORY;
           else
           {
             Marshal.StructureToPtr(r, Buffer, false);
@@ -346,7 +346,7 @@ namespace wclIrDA
         // At most 255 bytes are allowed, which fits the Byte length field and the Byte loop index.
         // The bytes are passed unchanged, and CharSet is written into the record (csUnicode as 0xFF).
         if ((Value == null) || (Value.Length > IAS_MAX_USER_STRING))
-          R = 0x10000;
+          R = Errors.WCL_E_INVALID_ARGUMENT;
         else
         {
           IAS_SET_STRING r = new IAS_SET_STRING();
@@ -365,7 +365,7 @@ namespace wclIrDA
           int Len = Marshal.SizeOf(typeof(IAS_SET_STRING));
           IntPtr Buffer = wclHelpers.AllocHGlobal(Len);
           if (Buffer == IntPtr.Zero)
-            R = 0x10001;
+            R = Errors.WCL_E_OUT_OF_MEMORY;
           else
           {
             Marshal.StructureToPtr(r, Buffer, false);
@@ -386,13 +386,13 @@ namespace wclIrDA
       // Only an inactive server may start listening. IrLPT and service names that are empty or
       // longer than 24 characters are rejected before any socket work begins.
       if (this.State != wclServerState.ssStopped)
-        return 0x30000;
+        return Errors.WCL_E_CONNECTION_ACTIVE;
 
       if ((Service == "") || (Service.Length > IrDA_MAX_SERVICE_LEN))
-        return 0x10000;
+        return Errors.WCL_E_INVALID_ARGUMENT;
 
       if (Mode == wclIrDAConnectionMode.cmIrLpt)
-        return 0x4002C;
+        return wclIrDAErrors.WCL_E_IRDA_WRONG_CONNECTION_MODE;
          
       this.FMode = Mode;
       this.FService = Service;

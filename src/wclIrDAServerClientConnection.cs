@@ -247,7 +247,7 @@ namespace wclIrDA
 								// with this close code and a waiting writer is released.
 								if (r == 0)
 								{
-									Result = 0x00030006;
+									Result = wclCommon.Errors.WCL_E_CONNECTION_CLOSED;
 									terminated = true;
 									FWriteResult = wclIrDAErrors.WCL_E_IRDA_DISCONNECTED_BY_REMOTE_DEVICE;
 									FWriteComplete.SetEvent();

@@ -21,7 +21,7 @@ namespace wclIrDA.Tests
 
 			Assert.Equal(0, Server.Listen());
 			Assert.Equal(wclServerState.ssListening, Server.State);
-			Assert.Equal(0x30000, Server.Listen());
+			Assert.Equal(Errors.WCL_E_CONNECTION_ACTIVE, Server.Listen());
 			Assert.Equal(wclIrDAErrors.WCL_E_IRDA_CONNECTION_EXISTS, new wclIrDAServer().Listen());
 			Assert.Equal(0, Server.Close());
 			Assert.Equal(wclServerState.ssStopped, Server.State);
@@ -77,7 +77,7 @@ namespace wclIrDA.Tests
 				Assert.True(L.Logged("client disconnect 0"));
 				Link.Until(delegate { return L.Logged("server disconnect " + wclIrDAErrors.WCL_E_IRDA_DISCONNECTED_BY_REMOTE_DEVICE); });
 				Assert.Equal(0, L.Server.ClientsCount);
-				Assert.Equal(0x30008, L.Client.Disconnect());
+				Assert.Equal(Errors.WCL_E_CONNECTION_NOT_ACTIVE, L.Client.Disconnect());
 			}
 		}
 
@@ -170,12 +170,12 @@ namespace wclIrDA.Tests
 			Assert.Equal(4000u, Size);
 
 			L.Dispose();
-			Assert.Equal(0x30008, L.Client.SetReadBufferSize(5));
-			Assert.Equal(0x30008, L.Client.SetWriteBufferSize(5));
-			Assert.Equal(0x30008, L.Client.GetReadBufferSize(out Size));
+			Assert.Equal(Errors.WCL_E_CONNECTION_NOT_ACTIVE, L.Client.SetReadBufferSize(5));
+			Assert.Equal(Errors.WCL_E_CONNECTION_NOT_ACTIVE, L.Client.SetWriteBufferSize(5));
+			Assert.Equal(Errors.WCL_E_CONNECTION_NOT_ACTIVE, L.Client.GetReadBufferSize(out Size));
 			Assert.Equal(0u, Size);
-			Assert.Equal(0x30008, Accepted.SetReadBufferSize(5));
-			Assert.Equal(0x30008, Accepted.GetWriteBufferSize(out Size));
+			Assert.Equal(Errors.WCL_E_CONNECTION_NOT_ACTIVE, Accepted.SetReadBufferSize(5));
+			Assert.Equal(Errors.WCL_E_CONNECTION_NOT_ACTIVE, Accepted.GetWriteBufferSize(out Size));
 		}
 	}
 }

@@ -93,7 +93,7 @@ namespace wclIrDA.Tests
 		public void QueryAttributeReadsPublishedRecords()
 		{
 			wclIrDAServer Server = new wclIrDAServer();
-			Assert.Equal(0x30008, Server.AddIasRecord("Class", "Int", 1));
+			Assert.Equal(Errors.WCL_E_CONNECTION_NOT_ACTIVE, Server.AddIasRecord("Class", "Int", 1));
 			Assert.Equal(0, Server.Listen());
 			try
 			{
