@@ -35,44 +35,44 @@ namespace wclIrDA
         {
             switch(CharSet)
             {
-                case 0:
+                case IrDA.LmCharSetASCII:
                     {
                         return wclIrDACharSet.csAscii;
                     }
-                case 1:
+                case IrDA.LmCharSetISO_8859_1:
                     {
                         return wclIrDACharSet.csIso8859_1;
                     }
-                case 2:
+                case IrDA.LmCharSetISO_8859_2:
                     {
                         return wclIrDACharSet.csIso8859_2;
                     }
-                case 3:
+                case IrDA.LmCharSetISO_8859_3:
                     {
                         return wclIrDACharSet.csIso8859_3;
                     }
-                case 4:
+                case IrDA.LmCharSetISO_8859_4:
                     {
                         return wclIrDACharSet.csIso8859_4;
                     }
-                case 5:
+                case IrDA.LmCharSetISO_8859_5:
                     {
                         return wclIrDACharSet.csIso8859_5;
                     }
-                case 6:
+                case IrDA.LmCharSetISO_8859_6:
                     {
                         return wclIrDACharSet.csIso8859_6;
                     }
-                case 7:
+                case IrDA.LmCharSetISO_8859_7:
                     {
                         return wclIrDACharSet.csIso8859_7;
                     }
 
-                case 8:
+                case IrDA.LmCharSetISO_8859_8:
                     {
                         return wclIrDACharSet.csIso8859_8;
                     }
-                case 9:
+                case IrDA.LmCharSetISO_8859_9:
                     {
                         return wclIrDACharSet.csIso8859_9;
                     }
@@ -91,33 +91,33 @@ namespace wclIrDA
         {
             wclIrDAHint res = 0;
 
-            if ((Hint1 & 1) != 0)
+            if ((Hint1 & IrDA.LM_HB1_PnP) != 0)
                 res |= wclIrDAHint.ihPnp;
-            if ((Hint1 & 2) != 0)
+            if ((Hint1 & IrDA.LM_HB1_PDA_Palmtop) != 0)
                 res |= wclIrDAHint.ihPda;
-            if ((Hint1 & 4) != 0)
+            if ((Hint1 & IrDA.LM_HB1_Computer) != 0)
                 res |= wclIrDAHint.ihComputer;
-            if ((Hint1 & 8) != 0)
+            if ((Hint1 & IrDA.LM_HB1_Printer) != 0)
                 res |= wclIrDAHint.ihPrinter;
-            if ((Hint1 & 16) != 0)
+            if ((Hint1 & IrDA.LM_HB1_Modem) != 0)
                 res |= wclIrDAHint.ihModem;
-            if ((Hint1 & 32) != 0)
+            if ((Hint1 & IrDA.LM_HB1_Fax) != 0)
                 res |= wclIrDAHint.ihFax;
-            if ((Hint1 & 64) != 0)
+            if ((Hint1 & IrDA.LM_HB1_LANAccess) != 0)
                 res |= wclIrDAHint.ihLan;
-            if ((Hint1 & 128) != 0)
+            if ((Hint1 & IrDA.LM_HB_Extension) != 0)
             {
-                if ((Hint2 & 1) != 0)
+                if ((Hint2 & IrDA.LM_HB2_Telephony) != 0)
                     res |= wclIrDAHint.ihTelephony;
-                if ((Hint2 & 2) != 0)
+                if ((Hint2 & IrDA.LM_HB2_FileServer) != 0)
                     res |= wclIrDAHint.ihFileServer;
-                if ((Hint2 & 4) != 0)
+                if ((Hint2 & IrDA.LM_HB2_COMM) != 0)
                     res |= wclIrDAHint.ihComm;
-                if ((Hint2 & 8) != 0)
+                if ((Hint2 & IrDA.LM_HB2_Message) != 0)
                     res |= wclIrDAHint.ihMessage;
-                if ((Hint2 & 16) != 0)
+                if ((Hint2 & IrDA.LM_HB2_HTTP) != 0)
                     res |= wclIrDAHint.ihHttp;
-                if ((Hint2 & 32) != 0)
+                if ((Hint2 & IrDA.LM_HB2_OBEX) != 0)
                     res |= wclIrDAHint.ihObex;
             }
 
@@ -181,7 +181,7 @@ namespace wclIrDA
                     // it after WSAIoctl returns, so it must not move while a request is pending.
                     Marshal.StructureToPtr(Overlapped, pOverlapped, false);
 
-                    Socket = Win.Socket.WSASocket(26, 1, 0, IntPtr.Zero, 0, 1);
+                    Socket = Win.Socket.WSASocket(IrDA.AF_IRDA, IrDA.IRDA_PROTO_SOCK_STREAM, 0, IntPtr.Zero, 0, 1);
                     if (Socket == Win.Socket.INVALID_SOCKET)
                     {
                         this.FError = IrDA.IrDADecodeWSAError(Marshal.GetLastWin32Error());
@@ -213,12 +213,12 @@ namespace wclIrDA
                                 // Overlapped discovery request into the same buffer each pass; if
                                 // it completes at once or is pending, the event is what wakes the
                                 // wait below.
-                                res = Win.Socket.WSAIoctl(Socket, 0x4004747F, IntPtr.Zero, 0, pDevList, cbDevList, ref bytesRead, pOverlapped, null);
+                                res = Win.Socket.WSAIoctl(Socket, IrDA.SIO_LAZY_DISCOVERY, IntPtr.Zero, 0, pDevList, cbDevList, ref bytesRead, pOverlapped, null);
                                 Int32 err = Marshal.GetLastWin32Error();
-                                // Treated as pending when the call succeeded or failed with 997;
-                                // any other failure falls back to a 100 ms poll so the loop keeps
+                                // Treated as pending when the call succeeded or failed with
+                                // WSA_IO_PENDING; any other failure falls back to a 100 ms poll so the loop keeps
                                 // checking the terminate event instead of blocking forever.
-                                Boolean pending = (res != -1 || (res == -1 && err == 997));
+                                Boolean pending = (res != -1 || (res == -1 && err == Win.Socket.WSA_IO_PENDING));
 
                                 UInt32 timeout = 100;
                                 if (pending)
@@ -417,7 +417,7 @@ namespace wclIrDA
             if (res != 0)
                 return res;
 
-            Socket = Win.Socket.socket(26, 1, 0);
+            Socket = Win.Socket.socket(IrDA.AF_IRDA, IrDA.IRDA_PROTO_SOCK_STREAM, 0);
             if (Socket == Win.Socket.INVALID_SOCKET)
             {
                 res = IrDA.IrDADecodeWSAError(Marshal.GetLastWin32Error());
@@ -429,7 +429,7 @@ namespace wclIrDA
 
             // A fixed array of 50 entries is set before marshalling, so the unmanaged buffer size
             // matches DEVICELIST's declared size.
-            DevList.Device = new IrDA.IRDA_DEVICE_INFO[50];
+            DevList.Device = new IrDA.IRDA_DEVICE_INFO[IrDA.WCL_IRDA_DEVICE_LIST_LEN];
             DevListSize = Marshal.SizeOf(typeof(IrDA.DEVICELIST));
             pDevList = wclHelpers.AllocHGlobal(DevListSize);
             if (pDevList == IntPtr.Zero)
@@ -443,9 +443,9 @@ namespace wclIrDA
 
             Marshal.StructureToPtr(DevList, pDevList, false);
 
-            // Option 16 at level 255 fills pDevList in place; DevListSize is passed by reference
-            // and may be updated by the call.
-            res = Win.Socket.getsockopt(Socket, 255, 16, pDevList, ref DevListSize);
+            // IRLMP_ENUMDEVICES fills pDevList in place; DevListSize is passed by reference and may
+            // be updated by the call.
+            res = Win.Socket.getsockopt(Socket, IrDA.SOL_IRLMP, IrDA.IRLMP_ENUMDEVICES, pDevList, ref DevListSize);
             if (res == -1)
             {
                 res = IrDA.IrDADecodeWSAError(Marshal.GetLastWin32Error());
@@ -630,7 +630,7 @@ namespace wclIrDA
             res = IrDA.IrDADecodeWSAError(Win.Socket.WSAStartup(0x0101, ref wsd));
             if (res == 0)
             {
-                Socket = Win.Socket.socket(26, 1, 0);
+                Socket = Win.Socket.socket(IrDA.AF_IRDA, IrDA.IRDA_PROTO_SOCK_STREAM, 0);
                 if (Socket == Win.Socket.INVALID_SOCKET)
                 {
                     res = IrDA.IrDADecodeWSAError(Marshal.GetLastWin32Error());
@@ -658,9 +658,9 @@ namespace wclIrDA
 
                 Marshal.StructureToPtr(IasQuery, pIasQuery, false);
 
-                // Option 18 runs an IAS query; the same buffer carries the request in and the
+                // IRLMP_IAS_QUERY runs an IAS query; the same buffer carries the request in and the
                 // answer out.
-                res = Win.Socket.getsockopt(Socket, 255, 18, pIasQuery, ref QuerySize);
+                res = Win.Socket.getsockopt(Socket, IrDA.SOL_IRLMP, IrDA.IRLMP_IAS_QUERY, pIasQuery, ref QuerySize);
                 if (res == -1)
                 {
                     res = IrDA.IrDADecodeWSAError(Marshal.GetLastWin32Error());
@@ -676,11 +676,11 @@ namespace wclIrDA
 
                 IasQuery = (IrDA.IAS_QUERY)Marshal.PtrToStructure(pIasQuery, typeof(IrDA.IAS_QUERY));
 
-                // Type 16 and type 0 map to separate error codes; any other type counts as
-                // success, and an unknown type keeps the defaults.
-                if (IasQuery.irdaAttribType == 16)
+                // IAS_ATTRIB_NO_CLASS and IAS_ATTRIB_NO_ATTRIB map to separate error codes; any
+                // other type counts as success, and an unknown type keeps the defaults.
+                if (IasQuery.irdaAttribType == IrDA.IAS_ATTRIB_NO_CLASS)
                     subres = wclIrDAErrors.WCL_E_IRDA_ATTRIBUTE_CLASS_NOT_FOUND;
-                else if (IasQuery.irdaAttribType == 0)
+                else if (IasQuery.irdaAttribType == IrDA.IAS_ATTRIB_NO_ATTRIB)
                     subres = wclIrDAErrors.WCL_E_IRDA_ATTRIBUTE_NOT_FOUND;
                 else
                     subres = 0;
@@ -689,14 +689,14 @@ namespace wclIrDA
                 {
                     switch(IasQuery.irdaAttribType)
                     {
-                        case 1:
+                        case IrDA.IAS_ATTRIB_INT:
                             {
                                 Attribute.ValueType = wclIrDAAttributeType.atInteger;
                                 // For integer attributes the value comes back in the Len field.
                                 Attribute.IntegerValue = (Int32)IasQuery.Len;
                             }
                             break;
-                        case 2:
+                        case IrDA.IAS_ATTRIB_OCTETSEQ:
                             {
                                 Attribute.ValueType = wclIrDAAttributeType.atSequence;
                                 if (IasQuery.Len > 0)
@@ -707,7 +707,7 @@ namespace wclIrDA
                                 }
                             }
                             break;
-                        case 3:
+                        case IrDA.IAS_ATTRIB_STR:
                             {
                                 Attribute.ValueType = wclIrDAAttributeType.atString;
                                 // For strings the first octet is the character set and the text

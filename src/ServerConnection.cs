@@ -344,7 +344,8 @@ namespace wclIrDA
       if (R == 0)
       {
         // At most 255 bytes are allowed, which fits the Byte length field and the Byte loop index.
-        // The bytes are passed unchanged, and CharSet is written into the record (csUnicode as 0xFF).
+        // The bytes are passed unchanged, and CharSet is written into the record (csUnicode as
+        // LmCharSetUNICODE).
         if ((Value == null) || (Value.Length > IAS_MAX_USER_STRING))
           R = Errors.WCL_E_INVALID_ARGUMENT;
         else
@@ -354,7 +355,7 @@ namespace wclIrDA
           r.irdaAttribName = AttribName;
           r.irdaAttribType = IAS_ATTRIB_STR;
           r.Len = (Byte)Value.Length;
-          r.charSet = (CharSet == wclIrDACharSet.csUnicode) ? (Byte)0xFF : (Byte)CharSet;
+          r.charSet = (CharSet == wclIrDACharSet.csUnicode) ? LmCharSetUNICODE : (Byte)CharSet;
           r.UsrStr = new Byte[IAS_MAX_USER_STRING + 1];
 
           for (Byte i = 0; i < Value.Length; i++)

@@ -54,7 +54,7 @@ namespace wclIrDA
 						// A first octet equal to LmCharSetUNICODE selects UTF-16 decoding; any
 						// other value is decoded as ASCII. Text starts at offset 4 and Len is used
 						// as the byte count.
-						if (Q.OctetSeq[0] == 0xff)
+						if (Q.OctetSeq[0] == IrDA.LmCharSetUNICODE)
 							Result = System.Text.Encoding.Unicode.GetString(Q.OctetSeq, 4, (int)Q.Len);
 						else
 							Result = System.Text.Encoding.ASCII.GetString(Q.OctetSeq, 4, (int)Q.Len);
