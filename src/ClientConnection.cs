@@ -105,7 +105,7 @@ namespace wclIrDA
                 else if (Ret > 0)
                 {
                   byte[] Buf = new Byte[Ret];
-                  Marshal.Copy(Buffer, Buf, 0, (int)Ret);
+                  Marshal.Copy(Buffer, Buf, 0, Ret);
                   this.NotifyDataReceived(Buf);
                 }
               }
@@ -444,7 +444,6 @@ namespace wclIrDA
       if ((Data == null) || (Data.Length == 0))
         return Errors.WCL_E_INVALID_ARGUMENT;
 
-      bool Loop;
       int Ret; 
 
       while (true)
@@ -463,8 +462,7 @@ namespace wclIrDA
         // This blocks with no timeout; only the worker loop signals this event.
         this.FWriteComplete.WaitOne();
 
-        Loop = (this.FWriteResult == 0);
-        if (!Loop)
+        if (this.FWriteResult != 0)
           return this.FWriteResult;
       }
 

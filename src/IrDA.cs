@@ -135,7 +135,7 @@ namespace wclIrDA
             UInt32 cbDevList;
             Int32 res;
             UInt32 i;
-            Boolean TeminateThread;
+            Boolean TerminateThread;
             Win.Io.OVERLAPPED Overlapped = new Win.Io.OVERLAPPED();
             IrDA.DEVICELIST DevList;
             IntPtr pDevList;
@@ -205,9 +205,9 @@ namespace wclIrDA
                             // StartLazyDiscovering never waits forever.
                             this.FInitEvent.SetEvent();
 
-                            TeminateThread = false;
+                            TerminateThread = false;
                             Objs = new wclWaitableSyncObject[] { this.FTerminateEvent, Event };
-                            while (!TeminateThread)
+                            while (!TerminateThread)
                             {
                                 bytesRead = 0;
                                 // Overlapped discovery request into the same buffer each pass; if
@@ -230,7 +230,7 @@ namespace wclIrDA
 
                                 // Stopping takes priority: a terminate signal ends the loop even
                                 // if a device list also arrived.
-                                TeminateThread = (w == 0);
+                                TerminateThread = (w == 0);
 
                                 // The buffer is read on every wake, including timeouts, but
                                 // devices are only reported when the discovery event fired.

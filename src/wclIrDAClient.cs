@@ -127,15 +127,11 @@ namespace wclIrDA
 
     public int GetReadBufferSize(out uint Size)
     {
-      // Out parameters must be assigned before the call; the connection overwrites the value on
-      // success.
-      Size = 0;
       return (this.FConnection as ClientConnection).GetReadBufferSize(out Size);
     }
 
     public int GetWriteBufferSize(out uint Size)
     {
-      Size = 0;
       return (this.FConnection as ClientConnection).GetWriteBufferSize(out Size);
     }
 
@@ -151,7 +147,6 @@ namespace wclIrDA
 
     public int Write(Byte[] Data, out uint Written)
     {
-      Written = 0;
       return (this.FConnection as ClientConnection).Write(Data, out Written);
     }
 

@@ -257,7 +257,7 @@ namespace wclIrDA
 									// Only the r bytes received are copied, so handlers never see
 									// stale buffer contents.
 									byte[] Data = new byte[r];
-									System.Runtime.InteropServices.Marshal.Copy(bReadBuff, Data, 0, (int)r);
+									System.Runtime.InteropServices.Marshal.Copy(bReadBuff, Data, 0, r);
 									NotifyDataReceived(Data);
 								}
 							}
