@@ -216,8 +216,9 @@ namespace wclIrDA
                                 res = Win.Socket.WSAIoctl(Socket, IrDA.SIO_LAZY_DISCOVERY, IntPtr.Zero, 0, pDevList, cbDevList, ref bytesRead, pOverlapped, null);
                                 Int32 err = Marshal.GetLastWin32Error();
                                 // Treated as pending when the call succeeded or failed with
-                                // WSA_IO_PENDING; any other failure falls back to a 100 ms poll so the loop keeps
-                                // checking the terminate event instead of blocking forever.
+                                // WSA_IO_PENDING; any other failure falls back to a 100 ms poll
+                                // so the loop keeps checking the terminate event instead of
+                                // blocking forever.
                                 Boolean pending = (res != -1 || (res == -1 && err == Win.Socket.WSA_IO_PENDING));
 
                                 UInt32 timeout = 100;
